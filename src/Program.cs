@@ -28,6 +28,30 @@ namespace TalraRel
         }
     }
 
+    static class ApplicationConfiguration
+    {
+        // What the .NET Windows Forms generator emits, as far as net48 has it.
+        public static void Initialize()
+        {
+            Application.EnableVisualStyles();
+            Application.SetCompatibleTextRenderingDefault(false);
+        }
+    }
+
+    static class TextBoxExtensions
+    {
+        const int EM_SETCUEBANNER = 0x1501;
+
+        [System.Runtime.InteropServices.DllImport("user32.dll", CharSet = System.Runtime.InteropServices.CharSet.Unicode)]
+        static extern IntPtr SendMessage(IntPtr hWnd, int msg, IntPtr wParam, string lParam);
+
+        extension(TextBox box)
+        {
+            // net48's TextBox has no PlaceholderText; the cue banner is what it shows.
+            public string PlaceholderText { set => SendMessage(box.Handle, EM_SETCUEBANNER, IntPtr.Zero, value); }
+        }
+    }
+
     static class Settings
     {
         static readonly string Dir = Path.Combine(
