@@ -197,7 +197,7 @@ var navigator = { userAgent: __userAgent, clipboard: { readText: function () { r
             Flush();
             engine = new Engine();
             engine.SetValue("__post", new Action<JsValue>(m => Post(() => WebMessageReceived?.Invoke(this,
-                new CoreWebView2WebMessageReceivedEventArgs { Message = m.IsString() ? m.AsString() : m }))));
+                new CoreWebView2WebMessageReceivedEventArgs { Message = m.IsString() ? m.AsString() : (object)m }))));
             engine.SetValue("__open", new Action<string>(Open));
             engine.SetValue("__go", new Action<string>(u => Post(() => Navigate(Resolve(u)))));
             engine.SetValue("__source", new Func<string>(() => Source));

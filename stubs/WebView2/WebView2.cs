@@ -54,6 +54,7 @@ namespace Microsoft.Web.WebView2.WinForms
         {
             using var image = new Bitmap(Math.Max(1, Width), Math.Max(1, Height));
             DrawToBitmap(image, new Rectangle(Point.Empty, image.Size));
+            foreach (Control line in page.Controls) line.DrawToBitmap(image, line.Bounds);
             image.Save(stream, format);
         }
     }
