@@ -1,0 +1,125 @@
+// Test helpers: settings in a folder of their own, the stand-in site served on loopback, and the
+// program started on a UI thread of its own through Program.Main.
+using System.Diagnostics;
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
+using System.Runtime.CompilerServices;
+using Microsoft.Web.WebView2.Core;
+using Microsoft.Web.WebView2.WinForms;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace TalraRel.Tests
+{
+    static class Harness
+    {
+        public static readonly string Home = Path.Combine(Path.GetTempPath(), "talrarel-tests-" + Process.GetCurrentProcess().Id);
+        public static string SettingsFile => Path.Combine(Home, "config", "TalraRel", "settings.json");
+        static readonly Lazy<string> site = new(StartSite);
+        public static string Site => site.Value;
+
+        // Mono finds the application-data folders through these, so no test touches the user's own.
+        [ModuleInitializer]
+        internal static void Isolate()
+        {
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Home, "config"));
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Home, "data"));
+        }
+
+        public static void WriteSettings(string json)
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(SettingsFile)!);
+            File.WriteAllText(SettingsFile, json);
+        }
+
+        static string StartSite()
+        {
+            var free = new TcpListener(IPAddress.Loopback, 0);
+            free.Start();
+            var port = ((IPEndPoint)free.LocalEndpoint).Port;
+            free.Stop();
+            var dir = AppContext.BaseDirectory;
+            while (!Directory.Exists(Path.Combine(dir, "stubs", "site"))) dir = Path.GetDirectoryName(dir)!;
+            var server = Process.Start(new ProcessStartInfo("python3", $"-m http.server {port} --bind 127.0.0.1 --directory \"{Path.Combine(dir, "stubs", "site")}\"")
+                { UseShellExecute = false, RedirectStandardError = true })!;
+            server.BeginErrorReadLine();
+            AppDomain.CurrentDomain.ProcessExit += (_, _) => server.Kill();
+            Until(() => { try { new TcpClient("127.0.0.1", port).Close(); return true; } catch (SocketException) { return false; } });
+            return "http://127.0.0.1:" + port;
+        }
+
+        public static void Until(Func<bool> condition)
+        {
+            for (var end = DateTime.Now.AddSeconds(20); !condition(); Thread.Sleep(50))
+                if (DateTime.Now > end) throw new TimeoutException();
+        }
+    }
+
+    /// <summary>The program as its users start it, with a handle on its main window.</summary>
+    sealed class App : IDisposable
+    {
+        public static readonly List<Exception> Errors = new();
+        public readonly List<string> Started = new();
+        public readonly List<CoreWebView2NavigationCompletedEventArgs> Completed = new();
+        readonly Thread thread;
+
+        static App() => Application.ThreadException += (_, e) => { lock (Errors) Errors.Add(e.Exception); };
+
+        public App(params string[] args)
+        {
+            lock (Errors) Errors.Clear();
+            thread = new Thread(() => typeof(Program).GetMethod("Main", BindingFlags.Static | BindingFlags.NonPublic)!.Invoke(null, new object[] { args }));
+            thread.SetApartmentState(ApartmentState.STA);
+            thread.Start();
+            Harness.Until(() => Application.OpenForms.OfType<MainForm>().Any() && Ui(() => Core is not null));
+            Ui(() =>
+            {
+                Core.NavigationStarting += (_, e) => Started.Add(e.Uri);
+                Core.NavigationCompleted += (_, e) => Completed.Add(e);
+            });
+            Harness.Until(() => Ui(() => Core.Source) != "about:blank");
+        }
+
+        public MainForm Form => Application.OpenForms.OfType<MainForm>().First();
+        public WebView2 Web => (WebView2)typeof(MainForm).GetField("web", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(Form)!;
+        public CoreWebView2 Core => Web.CoreWebView2;
+        public string Source => Ui(() => Core.Source);
+        public T Ui<T>(Func<T> f) => (T)Form.Invoke(f);
+        public void Ui(Action a) => Form.Invoke(a);
+        public string Run(string script) => Ui(() => Core.ExecuteScriptAsync(script).Result);
+
+        // Calls a member of the main window on its UI thread; Later does not wait, for calls that open a modal window.
+        public object? Call(string name, params object[] args) => Ui(() => typeof(MainForm).GetMethod(name, BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(Form, args));
+        public void Later(string name, params object[] args) => Form.BeginInvoke(() => Call(name, args));
+        public bool Key(Keys keys) => (bool)Call("ProcessCmdKey", new Message(), keys)!;
+
+        // Waits for a navigation to end and returns it.
+        public CoreWebView2NavigationCompletedEventArgs Navigated(Action cause)
+        {
+            var seen = Ui(() => Completed.Count);
+            Ui(cause);
+            Harness.Until(() => Ui(() => Completed.Count) > seen);
+            return Ui(() => Completed[seen]);
+        }
+
+        public Form Window(Func<Form, bool> which)
+        {
+            Form? found = null;
+            Harness.Until(() => (found = Ui(() => Application.OpenForms.Cast<Form>().FirstOrDefault(which))) is not null);
+            return found!;
+        }
+
+        public void Click(string text) => Ui(() =>
+        {
+            var link = Web.Controls[0].Controls.OfType<LinkLabel>().Single(l => l.Text == text);
+            typeof(LinkLabel).GetMethod("OnLinkClicked", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(link, new object[] { new LinkLabelLinkClickedEventArgs(link.Links[0]) });
+        });
+
+        public void Dispose()
+        {
+            Ui(() => Form.Close());
+            thread.Join();
+        }
+    }
+}
