@@ -135,10 +135,17 @@ var navigator = { userAgent: __userAgent, clipboard: { readText: function () { r
             return Task.CompletedTask;
         }
 
-        // As in a browser, a navigation begins once its caller has returned, and its events come on the UI thread.
+        // As in a browser, a navigation begins once its caller has returned, and its events come from
+        // the UI thread's message loop, where what a handler throws goes to Application.ThreadException.
         async void Go(string uri, string? html, bool push)
         {
             await Task.Yield();
+            try { await Load(uri, html, push); }
+            catch (Exception x) { Application.OnThreadException(x); }
+        }
+
+        async Task Load(string uri, string? html, bool push)
+        {
             var starting = new CoreWebView2NavigationStartingEventArgs { Uri = uri };
             NavigationStarting?.Invoke(this, starting);
             if (starting.Cancel) { Completed(false, CoreWebView2WebErrorStatus.OperationCanceled); return; }
@@ -223,7 +230,11 @@ var navigator = { userAgent: __userAgent, clipboard: { readText: function () { r
             catch (Exception) { return "null"; }
         }
 
-        void Post(Action action) => view.BeginInvoke(action);
+        void Post(Action action) => view.BeginInvoke(() =>
+        {
+            try { action(); }
+            catch (Exception x) { Application.OnThreadException(x); }
+        });
 
         void Open(string uri) => Post(() => NewWindowRequested?.Invoke(this, new CoreWebView2NewWindowRequestedEventArgs { Uri = Resolve(uri) }));
 
