@@ -179,11 +179,11 @@ namespace TalraRel
             var wa = Screen.FromPoint(Cursor.Position).WorkingArea;
             // Saved bounds are reused only if they overlap some screen's working area, so a window
             // saved on a monitor that is no longer attached is not restored off-screen. Otherwise
-            // a 1320x860 window is centred on the cursor's screen; a 1920x1040 working area at 0,0
-            // gives 300,90,1320,860.
+            // a 1320x860 window, cut to the working area, is centred on the cursor's screen; a
+            // 1920x1040 working area at 0,0 gives 300,90,1320,860.
             Bounds = saved is { } r && Screen.AllScreens.Any(s => s.WorkingArea.IntersectsWith(r))
                 ? r
-                : new System.Drawing.Rectangle(wa.X + (wa.Width - 1320) / 2, wa.Y + (wa.Height - 860) / 2,
+                : new System.Drawing.Rectangle(wa.X + (wa.Width - Math.Min(1320, wa.Width)) / 2, wa.Y + (wa.Height - Math.Min(860, wa.Height)) / 2,
                     Math.Min(1320, wa.Width), Math.Min(860, wa.Height));
             KeyPreview = true;
 
