@@ -60,28 +60,40 @@ namespace TalraRel.Tests
     sealed class App : IDisposable
     {
         public static readonly List<Exception> Errors = new();
-        public readonly List<string> Started = new();
+        public readonly List<(string Uri, bool Cancel)> Started = new();
         public readonly List<CoreWebView2NavigationCompletedEventArgs> Completed = new();
-        readonly Thread thread;
+        // Mono's WinForms posts every await's continuation to the first UI thread, so each run of the
+        // program takes its turn on that one thread.
+        static readonly System.Collections.Concurrent.BlockingCollection<Action> Jobs = new();
+        readonly ManualResetEventSlim ended = new();
 
-        static App() => Application.ThreadException += (_, e) => { lock (Errors) Errors.Add(e.Exception); };
+        static App()
+        {
+            Application.ThreadException += (_, e) => { lock (Errors) Errors.Add(e.Exception); };
+            var ui = new Thread(() => { foreach (var job in Jobs.GetConsumingEnumerable()) job(); }) { IsBackground = true };
+            ui.SetApartmentState(ApartmentState.STA);
+            ui.Start();
+        }
 
         public App(params string[] args)
         {
             lock (Errors) Errors.Clear();
-            thread = new Thread(() => typeof(Program).GetMethod("Main", BindingFlags.Static | BindingFlags.NonPublic)!.Invoke(null, new object[] { args }));
-            thread.SetApartmentState(ApartmentState.STA);
-            thread.Start();
-            Harness.Until(() => Application.OpenForms.OfType<MainForm>().Any() && Ui(() => Core is not null));
+            var others = Application.OpenForms.OfType<MainForm>().ToList();
+            Jobs.Add(() =>
+            {
+                try { typeof(Program).GetMethod("Main", BindingFlags.Static | BindingFlags.NonPublic)!.Invoke(null, new object[] { args }); }
+                finally { ended.Set(); }
+            });
+            Harness.Until(() => (Form = Application.OpenForms.OfType<MainForm>().Except(others).FirstOrDefault()!) is not null && Ui(() => Core is not null));
             Ui(() =>
             {
-                Core.NavigationStarting += (_, e) => Started.Add(e.Uri);
+                Core.NavigationStarting += (_, e) => Started.Add((e.Uri, e.Cancel));
                 Core.NavigationCompleted += (_, e) => Completed.Add(e);
             });
-            Harness.Until(() => Ui(() => Core.Source) != "about:blank");
+            Harness.Until(() => Ui(() => Core.Blocks.Count) > 0);
         }
 
-        public MainForm Form => Application.OpenForms.OfType<MainForm>().First();
+        public MainForm Form { get; private set; } = null!;
         public WebView2 Web => (WebView2)typeof(MainForm).GetField("web", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(Form)!;
         public CoreWebView2 Core => Web.CoreWebView2;
         public string Source => Ui(() => Core.Source);
@@ -103,6 +115,24 @@ namespace TalraRel.Tests
             return Ui(() => Completed[seen]);
         }
 
+        // Starts a navigation as a page would and tells whether the window cancelled it.
+        public bool Cancelled(string uri)
+        {
+            var seen = Ui(() => Started.Count);
+            Ui(() => Core.Navigate(uri));
+            Harness.Until(() => Ui(() => Started.Skip(seen).Any(s => s.Uri == uri)));
+            return Ui(() => Started.Skip(seen).First(s => s.Uri == uri).Cancel);
+        }
+
+        // Waits for what the window hands to the shell, which Mono 6.8 cannot open.
+        public void HandedToShell(Action cause)
+        {
+            var seen = Errors.Count;
+            Ui(cause);
+            Harness.Until(() => Errors.Count > seen);
+            Assert.IsType<System.ComponentModel.Win32Exception>(Errors[seen]);
+        }
+
         public Form Window(Func<Form, bool> which)
         {
             Form? found = null;
@@ -119,7 +149,7 @@ namespace TalraRel.Tests
         public void Dispose()
         {
             Ui(() => Form.Close());
-            thread.Join();
+            ended.Wait();
         }
     }
 }
