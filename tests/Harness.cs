@@ -1,10 +1,9 @@
 // Test helpers: settings in a folder of their own, the stand-in site served on loopback, and the
 // program started on a UI thread of its own through Program.Main.
 using System.Diagnostics;
-using System.Net;
-using System.Net.Sockets;
 using System.Reflection;
 using System.Runtime.CompilerServices;
+using System.Text.RegularExpressions;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.WinForms;
 
@@ -33,20 +32,16 @@ namespace TalraRel.Tests
             File.WriteAllText(SettingsFile, json);
         }
 
+        // The server says which free port it took once it is listening.
         static string StartSite()
         {
-            var free = new TcpListener(IPAddress.Loopback, 0);
-            free.Start();
-            var port = ((IPEndPoint)free.LocalEndpoint).Port;
-            free.Stop();
             var dir = AppContext.BaseDirectory;
             while (!Directory.Exists(Path.Combine(dir, "stubs", "site"))) dir = Path.GetDirectoryName(dir)!;
-            var server = Process.Start(new ProcessStartInfo("python3", $"-m http.server {port} --bind 127.0.0.1 --directory \"{Path.Combine(dir, "stubs", "site")}\"")
-                { UseShellExecute = false, RedirectStandardError = true })!;
+            var server = Process.Start(new ProcessStartInfo("python3", $"-u -m http.server 0 --bind 127.0.0.1 --directory \"{Path.Combine(dir, "stubs", "site")}\"")
+                { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true })!;
             server.BeginErrorReadLine();
             AppDomain.CurrentDomain.ProcessExit += (_, _) => server.Kill();
-            Until(() => { try { new TcpClient("127.0.0.1", port).Close(); return true; } catch (SocketException) { return false; } });
-            return "http://127.0.0.1:" + port;
+            return "http://127.0.0.1:" + Regex.Match(server.StandardOutput.ReadLine()!, @"port (\d+)").Groups[1].Value;
         }
 
         public static void Until(Func<bool> condition)
@@ -69,7 +64,7 @@ namespace TalraRel.Tests
 
         static App()
         {
-            Application.ThreadException += (_, e) => { lock (Errors) Errors.Add(e.Exception); };
+            Application.ThreadException += (_, e) => Errors.Add(e.Exception);
             var ui = new Thread(() => { foreach (var job in Jobs.GetConsumingEnumerable()) job(); }) { IsBackground = true };
             ui.SetApartmentState(ApartmentState.STA);
             ui.Start();
@@ -77,7 +72,6 @@ namespace TalraRel.Tests
 
         public App(params string[] args)
         {
-            lock (Errors) Errors.Clear();
             var others = Application.OpenForms.OfType<MainForm>().ToList();
             Jobs.Add(() =>
             {
@@ -106,32 +100,21 @@ namespace TalraRel.Tests
         public void Later(string name, params object[] args) => Form.BeginInvoke(() => Call(name, args));
         public bool Key(Keys keys) => (bool)Call("ProcessCmdKey", new Message(), keys)!;
 
-        // Waits for a navigation to end and returns it.
-        public CoreWebView2NavigationCompletedEventArgs Navigated(Action cause)
+        // Waits for what the cause adds to one of the lists above and returns it.
+        public T After<T>(List<T> list, Action cause)
         {
-            var seen = Ui(() => Completed.Count);
+            var seen = Ui(() => list.Count);
             Ui(cause);
-            Harness.Until(() => Ui(() => Completed.Count) > seen);
-            return Ui(() => Completed[seen]);
+            Harness.Until(() => Ui(() => list.Count) > seen);
+            return Ui(() => list[seen]);
         }
 
-        // Starts a navigation as a page would and tells whether the window cancelled it.
-        public bool Cancelled(string uri)
-        {
-            var seen = Ui(() => Started.Count);
-            Ui(() => Core.Navigate(uri));
-            Harness.Until(() => Ui(() => Started.Skip(seen).Any(s => s.Uri == uri)));
-            return Ui(() => Started.Skip(seen).First(s => s.Uri == uri).Cancel);
-        }
+        public CoreWebView2NavigationCompletedEventArgs Navigated(Action cause) => After(Completed, cause);
 
-        // Waits for what the window hands to the shell, which Mono 6.8 cannot open.
-        public void HandedToShell(Action cause)
-        {
-            var seen = Errors.Count;
-            Ui(cause);
-            Harness.Until(() => Errors.Count > seen);
-            Assert.IsType<System.ComponentModel.Win32Exception>(Errors[seen]);
-        }
+        public bool Cancelled(string uri) => After(Started, () => Core.Navigate(uri)).Cancel;
+
+        // Mono 6.8 cannot open what the window hands to the shell: that throws, and the throw is what shows it.
+        public void HandedToShell(Action cause) => Assert.IsType<System.ComponentModel.Win32Exception>(After(Errors, cause));
 
         public Form Window(Func<Form, bool> which)
         {
