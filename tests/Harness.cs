@@ -131,7 +131,8 @@ namespace TalraRel.Tests
 
         public void Dispose()
         {
-            Ui(() => Form.Close());
+            // Popouts and dialogs a failed test left open go first, so the next run starts clean.
+            Ui(() => { foreach (var open in Application.OpenForms.Cast<Form>().Reverse().ToList()) open.Close(); });
             ended.Wait();
         }
     }
