@@ -76,7 +76,7 @@ namespace Microsoft.Web.WebView2.Core
     public class CoreWebView2
     {
         static readonly HttpClient Http = new();
-        static readonly Regex Token = new(@"<(script|style|head)\b.*?</\1\s*>|<a\b([^>]*)>(.*?)</a\s*>|<(/?)(\w*)[^>]*>|[^<]+",
+        static readonly Regex Token = new(@"<(script|style|head)\b.*?</\1\s*>|<a\b([^>]*)>(.*?)</a\s*>|</?(\w*)[^>]*>|[^<]+",
             RegexOptions.Singleline | RegexOptions.IgnoreCase);
         const string Surface = @"var window = this;
 window.chrome = { webview: { postMessage: function (m) { __post(m); } } };
@@ -199,7 +199,7 @@ var navigator = { userAgent: __userAgent, clipboard: { readText: function () { r
                     Blocks.Add((Plain(Regex.Replace(m.Groups[3].Value, "<[^>]*>", "")).Trim(), Attribute(m.Groups[2].Value, "href"), Attribute(m.Groups[2].Value, "target") == "_blank"));
                 }
                 else if (m.Value[0] != '<') text.Append(Plain(m.Value));
-                else if (!Regex.IsMatch(m.Groups[5].Value, "^(b|i|em|strong|span|code|small|u|img)$", RegexOptions.IgnoreCase)) Flush();
+                else if (!Regex.IsMatch(m.Groups[4].Value, "^(b|i|em|strong|span|code|small|u|img)$", RegexOptions.IgnoreCase)) Flush();
             }
             Flush();
             engine = new Engine();
