@@ -265,9 +265,14 @@ namespace TalraRel
         void LoadHome(string hash = "/") =>
             web.CoreWebView2?.Navigate(Settings.Server + "/#" + hash);
 
-        bool SameOrigin(string url) =>
-            url == Settings.Server || url.StartsWith(Settings.Server + "/")
-            || url.StartsWith(Settings.Server + "#") || url.StartsWith(Settings.Server + "?");
+        bool SameOrigin(string url)
+        {
+            // The browser reports canonical URLs (lower-case host, no default port), so the stored
+            // address is compared in that form.
+            var server = Uri.TryCreate(Settings.Server, UriKind.Absolute, out var u) ? u.AbsoluteUri.TrimEnd('/') : Settings.Server;
+            return url == server || url.StartsWith(server + "/")
+                || url.StartsWith(server + "#") || url.StartsWith(server + "?");
+        }
 
         void OnNavigationStarting(object? s, CoreWebView2NavigationStartingEventArgs e)
         {

@@ -67,15 +67,17 @@ namespace TalraRel.Tests
         {
             Harness.WriteSettings("{\"server\":\"http://127.0.0.1:1\"}");
             using var app = new App();
-            foreach (var entry in new[] { "  ", " " + Site + "/ " })
+            // The browser reports the host in lower case; the saved address still counts as the site.
+            var upper = Site.Replace("127.0.0.1", "LOCALHOST");
+            foreach (var entry in new[] { "  ", " " + upper + "/ " })
             {
                 app.Later("ProcessCmdKey", new Message(), Keys.Control | Keys.Oemcomma);
                 var dialog = app.Window(f => f.Text == "Server address");
                 app.Ui(() => { dialog.Controls.OfType<TextBox>().Single().Text = entry; ((Button)dialog.AcceptButton).PerformClick(); });
                 Harness.Until(() => !app.Ui(() => dialog.Visible));
-                Assert.Equal(entry == "  " ? "http://127.0.0.1:1" : Site, Settings.Server);
+                Assert.Equal(entry == "  " ? "http://127.0.0.1:1" : upper, Settings.Server);
             }
-            Harness.Until(() => app.Source == Site + "/#/");
+            Harness.Until(() => app.Source == upper.ToLowerInvariant() + "/#/");
         }
 
         [Fact]

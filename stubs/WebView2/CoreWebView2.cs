@@ -110,7 +110,8 @@ var navigator = { userAgent: __userAgent, clipboard: { readText: function () { r
         public event EventHandler<CoreWebView2WebMessageReceivedEventArgs>? WebMessageReceived;
         public event EventHandler<CoreWebView2DownloadStartingEventArgs>? DownloadStarting;
 
-        public void Navigate(string uri) => Go(uri, null, true);
+        // Like a browser, it reports the canonical form: lower-case host, no default port.
+        public void Navigate(string uri) => Go(System.Uri.TryCreate(uri, UriKind.Absolute, out var u) ? u.AbsoluteUri : uri, null, true);
         public void NavigateToString(string htmlContent) => Go("about:blank", htmlContent, true);
         internal bool CanGoBack => history.Count > 1;
         internal void Reload() { if (history.Count > 0) Go(history[^1].Uri, history[^1].Html, false); }
