@@ -79,12 +79,13 @@ namespace TalraRel.Tests
                 finally { ended.Set(); }
             });
             Harness.Until(() => (Form = Application.OpenForms.OfType<MainForm>().Except(others).FirstOrDefault()!) is not null && Ui(() => Core is not null));
+            // The window's own handlers are in place once its first page shows; these run after them.
+            Harness.Until(() => Ui(() => Core.Blocks.Count) > 0);
             Ui(() =>
             {
                 Core.NavigationStarting += (_, e) => Started.Add((e.Uri, e.Cancel));
                 Core.NavigationCompleted += (_, e) => Completed.Add(e);
             });
-            Harness.Until(() => Ui(() => Core.Blocks.Count) > 0);
         }
 
         public MainForm Form { get; private set; } = null!;
@@ -123,6 +124,22 @@ namespace TalraRel.Tests
             return found!;
         }
 
+        // Mono runs queued calls while it shows a window and while it ends a dialog's loop, so a dialog
+        // is used only once that loop has disabled the main window, and is closed once the call that
+        // opened it has returned: the opener given, or else the program's own, which disposes it.
+        public Form Dialog(string title)
+        {
+            var dialog = Window(f => f.Text == title);
+            Harness.Until(() => !Ui(() => Form.Enabled));
+            return dialog;
+        }
+
+        public void Close(Form dialog, IAsyncResult? opener = null)
+        {
+            Ui(dialog.Close);
+            Harness.Until(() => opener?.IsCompleted ?? Ui(() => dialog.IsDisposed));
+        }
+
         public void Click(string text) => Ui(() =>
         {
             var link = Web.Controls[0].Controls.OfType<LinkLabel>().Single(l => l.Text == text);
@@ -131,8 +148,14 @@ namespace TalraRel.Tests
 
         public void Dispose()
         {
-            // Popouts and dialogs a failed test left open go first, so the next run starts clean.
-            Ui(() => { foreach (var open in Application.OpenForms.Cast<Form>().Reverse().ToList()) open.Close(); });
+            // Popouts and dialogs a failed test left open go first, so the next run starts clean. Each
+            // waits until no dialog's loop holds it: Mono never ends Application.Run for a main
+            // window closed inside that loop.
+            foreach (var open in Ui(() => Application.OpenForms.Cast<Form>().Reverse().ToList()))
+            {
+                Harness.Until(() => Ui(() => open.Enabled));
+                Ui(() => { if (!open.IsDisposed) open.Close(); });
+            }
             ended.Wait();
         }
     }

@@ -57,8 +57,7 @@ namespace TalraRel.Tests
             Assert.False(app.Navigated(() => app.Click("Try again")).IsSuccess);
             Assert.Contains(("http://127.0.0.1:1/#/", false), app.Ui(() => app.Started));
             app.Click("Server address…");
-            var dialog = app.Window(f => f.Text == "Server address");
-            app.Ui(dialog.Close);
+            app.Close(app.Dialog("Server address"));
             Assert.Equal("about:blank", app.Source);
         }
 
@@ -72,9 +71,9 @@ namespace TalraRel.Tests
             foreach (var entry in new[] { "  ", " " + upper + "/ " })
             {
                 app.Later("ProcessCmdKey", new Message(), Keys.Control | Keys.Oemcomma);
-                var dialog = app.Window(f => f.Text == "Server address");
+                var dialog = app.Dialog("Server address");
                 app.Ui(() => { dialog.Controls.OfType<TextBox>().Single().Text = entry; ((Button)dialog.AcceptButton).PerformClick(); });
-                Harness.Until(() => !app.Ui(() => dialog.Visible));
+                Harness.Until(() => app.Ui(() => dialog.IsDisposed));
                 Assert.Equal(entry == "  " ? "http://127.0.0.1:1" : upper, Settings.Server);
             }
             Harness.Until(() => app.Source == upper.ToLowerInvariant() + "/#/");
@@ -172,16 +171,16 @@ namespace TalraRel.Tests
         public void SystemMenuItemsReloadOpenTheServerDialogAndShowAbout()
         {
             using var app = new App();
-            void Command(int id) => app.Form.BeginInvoke(() => app.Call("WndProc", Message.Create(app.Form.Handle, 0x112, (IntPtr)id, IntPtr.Zero)));
+            IAsyncResult Command(int id) => app.Form.BeginInvoke(() => app.Call("WndProc", Message.Create(app.Form.Handle, 0x112, (IntPtr)id, IntPtr.Zero)));
             Assert.True(app.Navigated(() => Command(0x1003)).IsSuccess);
             Command(0x1001);
-            app.Ui(app.Window(f => f.Text == "Server address").Close);
-            Command(0x1002);
-            var about = app.Window(f => f.Text == "About TalraRel");
+            app.Close(app.Dialog("Server address"));
+            var shown = Command(0x1002);
+            var about = app.Dialog("About TalraRel");
             var text = (string)about.GetType().GetField("msgbox_text", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(about)!;
             Assert.StartsWith("TalraRel " + Program.AppVersion + "\n", text);
             Assert.Contains("Server: " + Site, text);
-            app.Ui(about.Close);
+            app.Close(about, shown);
         }
 
         [Fact]
