@@ -154,7 +154,7 @@ namespace TalraRel
         readonly string[] args;
         readonly string? testScript, testOut;
         bool testStarted;
-        bool maximizedAtStart;
+        bool maximizedBeforeFullScreen;
 
         /// <summary>
         /// "SERVER" is replaced with the current server address when the page is shown, in both the
@@ -406,9 +406,9 @@ namespace TalraRel
             // border, then goes through Normal before Maximized, so an already maximised window is
             // maximised again without the border.
             if (FormBorderStyle == FormBorderStyle.None)
-            { FormBorderStyle = FormBorderStyle.Sizable; WindowState = maximizedAtStart ? FormWindowState.Maximized : FormWindowState.Normal; }
+            { FormBorderStyle = FormBorderStyle.Sizable; WindowState = maximizedBeforeFullScreen ? FormWindowState.Maximized : FormWindowState.Normal; }
             else
-            { maximizedAtStart = WindowState == FormWindowState.Maximized; FormBorderStyle = FormBorderStyle.None; WindowState = FormWindowState.Normal; WindowState = FormWindowState.Maximized; }
+            { maximizedBeforeFullScreen = WindowState == FormWindowState.Maximized; FormBorderStyle = FormBorderStyle.None; WindowState = FormWindowState.Normal; WindowState = FormWindowState.Maximized; }
         }
 
         void ShowServerDialog()
